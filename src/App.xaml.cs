@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace AlneTo.Desktop;
+
+public partial class App : Application
+{
+}
