@@ -37,8 +37,7 @@ public sealed class ModbusReadTests
         Assert.Equal("Hata", app.Devices.TestStatus);
         Assert.EndsWith("00 03 01 83 02", app.Devices.ModbusResponseHex);
         var alert = Assert.Single(app.Alerts.Alerts);
-        Assert.Equal(app.Devices.ModbusTestResult, alert.Message);
-        Assert.Contains("2", alert.Message);
+        Assert.Equal("Cihaz istisna kodu dondu: 2", alert.Message);
         Assert.Equal("Open", alert.Status);
         Assert.Equal(1, app.Dashboard.OpenAlertCount);
         Assert.Equal("Dikkat gerekli", app.Dashboard.ConnectionHealth);
