@@ -331,14 +331,14 @@ public sealed class DevicesViewModel : ObservableObject
 
     private bool CanTestModbusTcp()
     {
-        // Only lower bounds are enforced; the casts in TestModbusTcpAsync truncate larger values,
-        // e.g. a TestMeterId of 257 is sent as 1.
+        // Upper bounds keep the casts in TestModbusTcpAsync from wrapping, e.g. a TestMeterId of
+        // 257 would be sent as 1.
         return !IsTestingConnection &&
                !string.IsNullOrWhiteSpace(IpAddress) &&
                Port > 0 &&
-               TestMeterId > 0 &&
-               TestStartAddress >= 0 &&
-               TestRegisterCount > 0;
+               TestMeterId is > 0 and <= byte.MaxValue &&
+               TestStartAddress is >= 0 and <= ushort.MaxValue &&
+               TestRegisterCount is > 0 and <= ushort.MaxValue;
     }
 
     private void SaveDevice()
@@ -422,8 +422,6 @@ public sealed class DevicesViewModel : ObservableObject
             ? "-"
             : string.Join(", ", result.Registers.Select((value, index) => $"HR{TestStartAddress + index}={value}"));
 
-        // Matching uses the form's MeterId, not TestMeterId, so a read is linked to a device only
-        // when both values agree with a saved record.
         var matchedDevice = FindMatchingDevice();
 
         // Measurements are mapped and stored only on success; when no device matches, they are
@@ -468,8 +466,8 @@ public sealed class DevicesViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Returns the first saved device in the selected facility with the same IP, port and meter id;
-    /// with no facility selected, nothing matches a non-null FacilityId.
+    /// Returns the first saved device in the selected facility with the same IP and port whose meter
+    /// id is the unit that was read; with no facility selected, nothing matches a non-null FacilityId.
     /// </summary>
     private DeviceRecord? FindMatchingDevice()
     {
@@ -477,7 +475,7 @@ public sealed class DevicesViewModel : ObservableObject
             device.FacilityId == SelectedFacility?.Id &&
             device.IpAddress == IpAddress &&
             device.Port == Port &&
-            device.MeterId == MeterId);
+            device.MeterId == TestMeterId);
     }
 
     /// <summary>

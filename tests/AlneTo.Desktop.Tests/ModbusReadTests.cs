@@ -12,6 +12,13 @@ public sealed class ModbusReadTests
     {
         var app = TestApp.Start();
         var port = TestApp.StartMeter(2301, 512, 1180, 5000, 7, 9);
+        // The read goes to unit 1 (TestMeterId), so it belongs to the saved meter 1, whatever
+        // meter id the form holds afterwards.
+        app.Devices.DeviceName = "Kompresor Panosu";
+        app.Devices.IpAddress = "127.0.0.1";
+        app.Devices.Port = port;
+        app.Devices.SaveDeviceCommand.Execute(null);
+        app.Devices.MeterId = 2;
 
         await TestApp.ReadRegistersAsync(app.Devices, port, startAddress: 2, registerCount: 4);
 
@@ -22,6 +29,7 @@ public sealed class ModbusReadTests
         Assert.Equal(5, app.Measurements.TotalCount);
         Assert.Equal(5, app.Dashboard.MeasurementCount);
         Assert.Contains(app.Measurements.Measurements, item => item.MetricName == "Frekans" && item.Unit == "Hz" && item.Value == 50);
+        Assert.Equal(4, app.Measurements.Measurements.Count(item => item.DeviceName == "Kompresor Panosu"));
         Assert.Contains(app.Dashboard.TrendPoints, item => item.MetricName == "Aktif Guc");
         Assert.Equal(0, app.Dashboard.OpenAlertCount);
     }
