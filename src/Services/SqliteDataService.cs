@@ -188,9 +188,8 @@ SELECT last_insert_rowid();
         command.Parameters.AddWithValue("$code", code);
         command.Parameters.AddWithValue("$description", description);
         // last_insert_rowid() is read on the same connection that ran the INSERT, so it returns
-        // this row's id. The cast to long matches the Int64 that SQLite gives for integers.
-        // Convert.ToInt32 throws once an id passes Int32.MaxValue.
-        var id = Convert.ToInt32((long)command.ExecuteScalar()!);
+        // this row's id. Convert.ToInt32 throws once an id passes Int32.MaxValue.
+        var id = Convert.ToInt32(command.ExecuteScalar());
 
         return new FacilityRecord
         {
@@ -228,7 +227,7 @@ SELECT last_insert_rowid();
         command.Parameters.AddWithValue("$status", device.Status);
         // The caller's object is changed in place and returned, so the caller and the return value
         // refer to the same record.
-        device.Id = Convert.ToInt32((long)command.ExecuteScalar()!);
+        device.Id = Convert.ToInt32(command.ExecuteScalar());
         return device;
     }
 
@@ -281,7 +280,7 @@ VALUES ($deviceId, $facilityId, $alertType, $severity, $message, $createdAt, $st
         connection.Open();
         using var command = connection.CreateCommand();
         command.CommandText = "SELECT COUNT(*) FROM Measurements;";
-        return Convert.ToInt32((long)command.ExecuteScalar()!);
+        return Convert.ToInt32(command.ExecuteScalar());
     }
 
     public int GetOpenAlertCount()
@@ -291,7 +290,7 @@ VALUES ($deviceId, $facilityId, $alertType, $severity, $message, $createdAt, $st
         using var command = connection.CreateCommand();
         // Only an exact, case-sensitive 'Open' is counted; other Status text is not.
         command.CommandText = "SELECT COUNT(*) FROM Alerts WHERE Status = 'Open';";
-        return Convert.ToInt32((long)command.ExecuteScalar()!);
+        return Convert.ToInt32(command.ExecuteScalar());
     }
 
     public List<MeasurementHistoryItem> GetMeasurementHistory()
@@ -382,7 +381,7 @@ ORDER BY a.CreatedAt DESC;
     {
         using var check = connection.CreateCommand();
         check.CommandText = "SELECT COUNT(*) FROM Facilities;";
-        var count = Convert.ToInt32((long)check.ExecuteScalar()!);
+        var count = Convert.ToInt32(check.ExecuteScalar());
         // Seeding is skipped once any facility exists, even if the demo device or reading was
         // later deleted.
         if (count > 0)
@@ -397,7 +396,7 @@ SELECT last_insert_rowid();
 """;
         // The new facility id is passed to the device insert, and both ids go to the seed reading,
         // so the three demo rows point at each other.
-        var facilityId = Convert.ToInt32((long)insertFacility.ExecuteScalar()!);
+        var facilityId = Convert.ToInt32(insertFacility.ExecuteScalar());
 
         using var insertDevice = connection.CreateCommand();
         insertDevice.CommandText = """
@@ -410,7 +409,7 @@ VALUES (
 SELECT last_insert_rowid();
 """;
         insertDevice.Parameters.AddWithValue("$facilityId", facilityId);
-        var deviceId = Convert.ToInt32((long)insertDevice.ExecuteScalar()!);
+        var deviceId = Convert.ToInt32(insertDevice.ExecuteScalar());
 
         using var insertMeasurement = connection.CreateCommand();
         insertMeasurement.CommandText = """
@@ -455,7 +454,7 @@ WHERE DeviceName = 'Obdalix Otomotiv Ana Pano' AND BrandModel = 'ENTES MPR-47SE'
         check.CommandText = "SELECT COUNT(*) FROM UserAccounts;";
         // The two demo accounts are added only when the table is empty. ExternalUserId and Email
         // are UNIQUE, so inserting them a second time would fail.
-        var count = Convert.ToInt32((long)check.ExecuteScalar()!);
+        var count = Convert.ToInt32(check.ExecuteScalar());
         if (count > 0)
         {
             return;

@@ -65,8 +65,9 @@ public sealed class UserManagementService
         command.Parameters.AddWithValue("$role", role);
         command.Parameters.AddWithValue("$createdAt", now.ToString("O"));
 
-        // SQLite returns integers as long; the cast narrows it to the int Id used by the record.
-        var id = Convert.ToInt32((long)command.ExecuteScalar()!);
+        // SQLite returns integers as long; Convert.ToInt32 narrows it to the int Id used by the
+        // record.
+        var id = Convert.ToInt32(command.ExecuteScalar());
         // Re-reads the row so the caller gets the stored, normalized values rather than the raw
         // input.
         return GetUser(id);
@@ -97,7 +98,7 @@ public sealed class UserManagementService
         // and returned, and both use the same filter on "Aktif".
         using var countCommand = connection.CreateCommand();
         countCommand.CommandText = "SELECT COUNT(*) FROM UserAccounts WHERE Status = 'Aktif';";
-        var count = Convert.ToInt32((long)countCommand.ExecuteScalar()!);
+        var count = Convert.ToInt32(countCommand.ExecuteScalar());
 
         using var updateCommand = connection.CreateCommand();
         updateCommand.CommandText = """
